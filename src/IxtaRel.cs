@@ -62,7 +62,7 @@ public sealed class IxtaRel : IDalamudPlugin, IDisposable
     public MarkerService MarkerService { get; private set; } = null!;
     public WaymarkTrackingService WaymarkTracking { get; private set; } = null!;
     public QuickMarkerService QuickMarker { get; private set; } = null!;
-    public IxtaRel.Services.UsedNameIntegration UsedNameIntegration { get; private set; } = null!;
+    public Services.UsedNameIntegration UsedNameIntegration { get; private set; } = null!;
     public TargetInfoModifier TargetInfoModifier { get; private set; } = null!;
 
     // 添加标记
@@ -150,7 +150,7 @@ public sealed class IxtaRel : IDalamudPlugin, IDisposable
         QuickMarker = new QuickMarkerService(this);
 
         // 初始化 UsedName 集成服务
-        UsedNameIntegration = new IxtaRel.Services.UsedNameIntegration(pluginInterface);
+        UsedNameIntegration = new Services.UsedNameIntegration(pluginInterface);
 
         // 初始化渲染器
         OverlayRenderer = new OverlayRenderer(this);

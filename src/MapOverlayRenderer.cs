@@ -30,6 +30,10 @@ public class MapOverlayRenderer : IDisposable
         _plugin = plugin;
     }
 
+    public void Draw()
+    {
+    }
+
     /// <summary>
     /// 释放资源
     /// </summary>

@@ -1,0 +1,113 @@
+/*
+ * Stand-in for FFXIVClientStructs, the game's memory layouts. These structs live in unmanaged
+ * memory that StandIn.Game allocates: the marking controller with its 17 head-marker slots and 8
+ * waymarks, the addon (atk) structures that hold a window's text nodes, and the character data
+ * at each player's address.
+ */
+using System.Numerics;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.UI
+{
+    public struct MarkerObject
+    {
+        public ulong ObjectId;
+    }
+
+    public struct FieldMarker
+    {
+        public Vector3 Position;
+        public bool Active;
+        /// <summary>True when placed only on this client, false when sent to the server.</summary>
+        public bool Local;
+    }
+
+    [InlineArray(17)]
+    public struct MarkerArray
+    {
+        private MarkerObject _element;
+    }
+
+    [InlineArray(8)]
+    public struct FieldMarkerArray
+    {
+        private FieldMarker _element;
+    }
+
+    public unsafe struct MarkingController
+    {
+        private static MarkingController* _instance;
+
+        public MarkerArray Markers;
+        public FieldMarkerArray FieldMarkers;
+
+        public static MarkingController* Instance()
+        {
+            if (_instance == null)
+            {
+                _instance = (MarkingController*)NativeMemory.AllocZeroed((nuint)sizeof(MarkingController));
+            }
+
+            return _instance;
+        }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.Character
+{
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Character
+    {
+        public ulong ContentId;
+        /// <summary>0 for none, else the PvP team (1 to 3).</summary>
+        public byte PvPTeam;
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Component.GUI
+{
+    public enum NodeType : ushort
+    {
+        Res = 1,
+        Text = 3,
+    }
+
+    public unsafe struct CStringPointer
+    {
+        public byte* Value;
+    }
+
+    public unsafe struct AtkResNode
+    {
+        public NodeType Type;
+
+        public AtkTextNode* GetAsAtkTextNode() => Type == NodeType.Text ? (AtkTextNode*)Unsafe.AsPointer(ref this) : null;
+    }
+
+    public unsafe struct AtkTextNode
+    {
+        public AtkResNode AtkResNode;
+        public byte* Text;
+
+        public CStringPointer GetText() => new() { Value = Text };
+
+        public void SetText(string text)
+        {
+            if (Text != null) Marshal.FreeCoTaskMem((nint)Text);
+            Text = (byte*)Marshal.StringToCoTaskMemUTF8(text);
+        }
+    }
+
+    public unsafe struct AtkUldManager
+    {
+        public AtkResNode** NodeList;
+        public ushort NodeListCount;
+    }
+
+    public struct AtkUnitBase
+    {
+        public bool IsVisible;
+        public AtkUldManager UldManager;
+    }
+}
