@@ -34,7 +34,7 @@ public class PluginTests
         Assert.True(loaded.Host.Type("/tyniaradar anything"));
         loaded.Frame();
         Assert.True(loaded.Plugin.MainWindow.IsOpen);
-        Assert.Contains("主窗口", ImGui.Frame.Windows);
+        Assert.Contains("IxtaRel", ImGui.Frame.Windows);
 
         loaded.Host.ClickMainButton();
         Assert.False(loaded.Plugin.MainWindow.IsOpen);
