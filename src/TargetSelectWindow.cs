@@ -479,7 +479,7 @@ public class TargetSelectWindow : Window
     /// further digits; e.g. "#FF8000" gives (1, about 0.5, 0). Input that is too short or not hex
     /// throws into the catch and falls back to the text colour.
     /// </summary>
-    private Vector4 ParseColor(string hexColor)
+    internal Vector4 ParseColor(string hexColor)
     {
         if (string.IsNullOrEmpty(hexColor))
             return ImGui.GetStyle().Colors[(int) ImGuiCol.Text];
