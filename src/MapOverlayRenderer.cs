@@ -1,4 +1,6 @@
 /*
+ * Draws players and lines on the area map while it is open, mapped by the map's size factor and
+ * offset and the map window's position and scale.
  * Holds the drawing helpers for the map overlay, each using the foreground draw list, so they draw
  * above ImGui windows. Colors come from the plugin config, chosen per alliance, with white for any
  * other value. Arrows are triangles built from a position, a size and a rotation. Lines are
@@ -11,6 +13,8 @@ using Dalamud.Bindings.ImGui;
 using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Interface;
+using FFXIVClientStructs.FFXIV.Client.UI.Agent;
+using FFXIVClientStructs.FFXIV.Component.GUI;
 using OmenTools;
 
 namespace IxtaRel;
@@ -30,8 +34,73 @@ public class MapOverlayRenderer : IDisposable
         _plugin = plugin;
     }
 
-    public void Draw()
+    /// <summary>
+    /// While the area map is open, draws players' dots or arrows and the lines from you to each
+    /// player in the line list, mapped from world positions into the map window.
+    /// </summary>
+    public unsafe void Draw()
     {
+        var config = _plugin.Config;
+        var players = _plugin.PlayerManager;
+        if (!players.IsInPvpZone && !config.EnableOnAllMaps)
+            return;
+
+        var addon = (AtkUnitBase*)Service.GameGui.GetAddonByName("AreaMap");
+        var agent = AgentMap.Instance();
+        if (addon == null || !addon->IsVisible || agent == null)
+            return;
+
+        // The map's centre sits at the window's centre; a world point lies ((x, z) + offset) *
+        // factor / 100 texture pixels from it, and the window's scale applies to both.
+        var boundsMin = new Vector2(addon->X, addon->Y);
+        var boundsMax = boundsMin + new Vector2(addon->Width, addon->Height) * addon->Scale;
+        var centre = (boundsMin + boundsMax) / 2;
+        var factor = agent->SelectedMapSizeFactor / 100f;
+        var offset = new Vector2(agent->SelectedOffsetX, agent->SelectedOffsetY);
+        Vector2 ToMap(Vector3 world) => centre + (new Vector2(world.X, world.Z) + offset) * factor * addon->Scale;
+        bool Inside(Vector2 p) => ComputeOutCode(p.X, p.Y, boundsMin.X, boundsMin.Y, boundsMax.X, boundsMax.Y) == 0;
+
+        void Mark(IGameObject obj, Vector4 color)
+        {
+            var pos = ToMap(obj.Position);
+            if (!Inside(pos))
+                return;
+            color = color with { W = config.MapDotOpacity };
+            if (config.MapUseArrowInsteadOfDot)
+                DrawArrow(pos, config.MapDotSize, obj.Rotation, color);
+            else
+                DrawCircle(pos, config.MapDotSize, color);
+        }
+
+        foreach (var player in players.AllPlayers)
+        {
+            if (player.Object is { } obj && IsAlive(obj) && (player.IsHostile ? config.ShowEnemyMapDots : config.ShowFriendlyMapDots))
+                Mark(obj, GetAllianceColor(player.阵营, _plugin));
+        }
+
+        var local = Service.ObjectTable.LocalPlayer;
+        if (local == null || !IsAlive(local))
+            return;
+
+        if (config.ShowSelfMapDot)
+            Mark(local, config.SelfDotColor);
+
+        if (!config.ShowMapLines)
+            return;
+
+        foreach (var line in config.Lines)
+        {
+            if (!players.PlayersByCID.TryGetValue(line.TargetCID, out var target) || target.Object is not { } obj || !IsAlive(obj))
+                continue;
+
+            var start = ToMap(local.Position);
+            var end = ToMap(obj.Position);
+            if (!ClipLineToBounds(ref start, ref end, boundsMin, boundsMax))
+                continue;
+
+            var color = (target.IsHostile ? config.EnemyMapLineColor : config.MapLineColor) with { W = config.MapLineOpacity };
+            ImGui.GetForegroundDrawList().AddLine(start, end, ImGui.GetColorU32(color), config.MapLineThickness);
+        }
     }
 
     /// <summary>
@@ -45,7 +114,7 @@ public class MapOverlayRenderer : IDisposable
     /// <summary>
     /// 获取阵营颜色
     /// </summary>
-    private static Vector4 GetAllianceColor(阵营类型 alliance, IxtaRel plugin)
+    internal static Vector4 GetAllianceColor(阵营类型 alliance, IxtaRel plugin)
     {
         // Any 阵营类型 value other than the three listed gives Vector4.One, which is opaque white.
         return alliance switch
@@ -173,7 +242,7 @@ public class MapOverlayRenderer : IDisposable
     /// <summary>
     /// 检查对象是否存活
     /// </summary>
-    private static bool IsAlive(IGameObject obj)
+    internal static bool IsAlive(IGameObject obj)
     {
         // An object with a zero address counts as not alive, so its fields are never read.
         if (obj.Address == IntPtr.Zero) return false;

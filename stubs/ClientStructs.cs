@@ -1,8 +1,8 @@
 /*
  * Stand-in for FFXIVClientStructs, the game's memory layouts. These structs live in unmanaged
  * memory that StandIn.Game allocates: the marking controller with its 17 head-marker slots and 8
- * waymarks, the addon (atk) structures that hold a window's text nodes, and the character data
- * at each player's address.
+ * waymarks, the map agent, the addon (atk) structures that hold a window's position, scale and
+ * text nodes, and the character data at each player's address.
  */
 using System.Numerics;
 using System.Runtime.CompilerServices;
@@ -47,6 +47,32 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.UI
             if (_instance == null)
             {
                 _instance = (MarkingController*)NativeMemory.AllocZeroed((nuint)sizeof(MarkingController));
+            }
+
+            return _instance;
+        }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.UI.Agent
+{
+    /// <summary>
+    /// The map agent: the shown map's size factor (percent) and offset. A world point (x, z) lies
+    /// at ((x, z) + offset) * factor / 100 texture pixels from the map's centre.
+    /// </summary>
+    public unsafe struct AgentMap
+    {
+        private static AgentMap* _instance;
+
+        public short SelectedMapSizeFactor;
+        public short SelectedOffsetX;
+        public short SelectedOffsetY;
+
+        public static AgentMap* Instance()
+        {
+            if (_instance == null)
+            {
+                _instance = (AgentMap*)NativeMemory.AllocZeroed((nuint)sizeof(AgentMap));
             }
 
             return _instance;
@@ -109,5 +135,11 @@ namespace FFXIVClientStructs.FFXIV.Component.GUI
     {
         public bool IsVisible;
         public AtkUldManager UldManager;
+        /// <summary>Screen position of the window's top-left corner, its unscaled size, and its scale.</summary>
+        public short X;
+        public short Y;
+        public ushort Width;
+        public ushort Height;
+        public float Scale;
     }
 }

@@ -3,7 +3,8 @@
  * fill and read. It holds the objects around the player (the object table, with the local player
  * among them), the territory, the target and focus target, the open addons with their text nodes,
  * the Yes/No prompt, the head markers and waymarks (in the marking controller's memory), the
- * requests made to the game's own windows, a plain top-down camera, and the data sheet rows.
+ * requests made to the game's own windows, a plain top-down camera, the area map, and the data
+ * sheet rows.
  */
 using System.Numerics;
 using System.Runtime.InteropServices;
@@ -72,7 +73,7 @@ public static unsafe class Game
         var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)sizeof(AtkUnitBase));
         addon->IsVisible = true;
         addon->UldManager.NodeListCount = (ushort)nodeCount;
-        addon->UldManager.NodeList = (AtkResNode**)NativeMemory.AllocZeroed((nuint)(nodeCount * sizeof(nint)));
+        addon->UldManager.NodeList = (AtkResNode**)NativeMemory.AllocZeroed((nuint)(Math.Max(1, nodeCount) * sizeof(nint)));
         for (var i = 0; i < nodeCount; i++)
         {
             var node = (AtkTextNode*)NativeMemory.AllocZeroed((nuint)sizeof(AtkTextNode));
@@ -81,6 +82,18 @@ public static unsafe class Game
         }
 
         return Addons[name] = (nint)addon;
+    }
+
+    /// <summary>
+    /// Opens the area map window at (x, y), size (width, height) and scale, showing a map with the
+    /// given size factor and offset; the map's centre is at the window's centre.
+    /// </summary>
+    public static void OpenAreaMap(short x, short y, ushort width, ushort height, float scale, short sizeFactor, short offsetX, short offsetY)
+    {
+        var addon = (AtkUnitBase*)OpenAddon("AreaMap", 0);
+        (addon->X, addon->Y, addon->Width, addon->Height, addon->Scale) = (x, y, width, height, scale);
+        var agent = FFXIVClientStructs.FFXIV.Client.UI.Agent.AgentMap.Instance();
+        (agent->SelectedMapSizeFactor, agent->SelectedOffsetX, agent->SelectedOffsetY) = (sizeFactor, offsetX, offsetY);
     }
 
     private static AtkTextNode* TextNode(string name, int index) =>
