@@ -187,16 +187,15 @@ public class TargetSelectWindow : Window
     /// Cell sizes come straight from config; the banner is 0.6 of the cell height, so a 50-high
     /// cell gives a 30-high banner.
     /// </summary>
-    private float GetScaledCellWidth() => _plugin.Config.GridCellWidth;
-    private float GetScaledCellHeight() => _plugin.Config.GridCellHeight;
-    private float GetBannerHeight() => GetScaledCellHeight() * 0.6f;
+    internal float GetScaledCellWidth() => _plugin.Config.GridCellWidth;
+    internal float GetScaledCellHeight() => _plugin.Config.GridCellHeight;
+    internal float GetBannerHeight() => GetScaledCellHeight() * 0.6f;
 
     /// <summary>
-    /// Returns factions in the fixed order 黑涡团, 双蛇党, 恒辉队 and skips factions that have no players.
-    /// Players whose 阵营 is none of these three are bucketed but never returned, so they are not
-    /// drawn.
+    /// Returns factions in the fixed order 黑涡团, 双蛇党, 恒辉队, then 未知 (the players near you outside
+    /// PvP, drawn in nearby mode), and skips factions that have no players.
     /// </summary>
-    private List<KeyValuePair<阵营类型, List<PlayerInfo>>> GroupPlayersByAlliance()
+    internal List<KeyValuePair<阵营类型, List<PlayerInfo>>> GroupPlayersByAlliance()
     {
         // Clearing each old list before dropping the dictionary also empties any list that an
         // earlier caller still holds.
@@ -215,7 +214,7 @@ public class TargetSelectWindow : Window
             list.Add(player);
         }
 
-        foreach (var alliance in new[] {阵营类型.黑涡团, 阵营类型.双蛇党, 阵营类型.恒辉队})
+        foreach (var alliance in new[] {阵营类型.黑涡团, 阵营类型.双蛇党, 阵营类型.恒辉队, 阵营类型.未知})
         {
             if (_groupDict.TryGetValue(alliance, out var players))
                 _groupList.Add(new KeyValuePair<阵营类型, List<PlayerInfo>>(alliance, players));
@@ -389,7 +388,7 @@ public class TargetSelectWindow : Window
     /// <summary>
     /// Unknown factions fall back to dark grey; callers replace the alpha with 0.4.
     /// </summary>
-    private Vector4 GetAllianceBaseColor(阵营类型 alliance)
+    internal Vector4 GetAllianceBaseColor(阵营类型 alliance)
     {
         return alliance switch
         {
@@ -403,13 +402,13 @@ public class TargetSelectWindow : Window
     /// <summary>
     /// Scales RGB, clamps each channel to 0..1 and keeps alpha; e.g. 0.95 * 1.1 clamps to 1.
     /// </summary>
-    private Vector4 AdjustBrightness(Vector4 color, float factor) =>
+    internal Vector4 AdjustBrightness(Vector4 color, float factor) =>
         new(Math.Clamp(color.X * factor, 0, 1),
             Math.Clamp(color.Y * factor, 0, 1),
             Math.Clamp(color.Z * factor, 0, 1),
             color.W);
 
-    private string GetAllianceName(阵营类型 alliance) => alliance switch
+    internal string GetAllianceName(阵营类型 alliance) => alliance switch
     {
         阵营类型.双蛇党 => "双蛇党",
         阵营类型.恒辉队 => "恒辉队",
@@ -435,7 +434,7 @@ public class TargetSelectWindow : Window
     /// The outline is four black copies shifted left, right, up and down by FontScale, with the
     /// coloured text drawn last on top; e.g. FontScale 1 gives 1-pixel shifts.
     /// </summary>
-    private void DrawOutlinedText(Vector2 position, Vector4 textColor, string text)
+    internal void DrawOutlinedText(Vector2 position, Vector4 textColor, string text)
     {
         var drawList = ImGui.GetWindowDrawList();
         var outlineColor = ImGui.GetColorU32(new Vector4(0, 0, 0, 1));
@@ -457,7 +456,7 @@ public class TargetSelectWindow : Window
     /// Scans every member of every collection for each cell and returns at the first match, so the
     /// order of WatchCollections decides which colour wins.
     /// </summary>
-    private (bool hasCollection, string? borderColorHex) GetPlayerCollectionInfo(ulong cid)
+    internal (bool hasCollection, string? borderColorHex) GetPlayerCollectionInfo(ulong cid)
     {
         foreach (var collection in _plugin.Config.WatchCollections)
         {
@@ -505,7 +504,7 @@ public class TargetSelectWindow : Window
     /// Draws the job icon in the bottom-left corner; nothing is drawn for ClassJobId 0, when the
     /// option is off, or when the texture handle is zero.
     /// </summary>
-    private void DrawPlayerIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
+    internal void DrawPlayerIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
     {
         if (!_plugin.Config.ShowJobIcon)
             return;
@@ -540,7 +539,7 @@ public class TargetSelectWindow : Window
     /// <summary>
     /// Draws the rank icon in the bottom-right corner; 战意0 draws nothing.
     /// </summary>
-    private void DrawBattleLevelIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
+    internal void DrawBattleLevelIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
     {
         if (!_plugin.Config.ShowBattleLevelIcon)
             return;
@@ -585,7 +584,7 @@ public class TargetSelectWindow : Window
     /// Draws the marker icon centred along the bottom edge, between the job and rank icons; markers
     /// missing from MarkerIconIds draw nothing.
     /// </summary>
-    private void DrawMarkerIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
+    internal void DrawMarkerIcon(PlayerInfo player, ImDrawListPtr drawList, Vector2 pos, Vector2 size)
     {
         if (!player.CurrentMarker.HasValue)
             return;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for FFXIVClientStructs, the game's memory layouts. These structs live in unmanaged
  * memory that StandIn.Game allocates: the marking controller with its 17 head-marker slots and 8
- * waymarks, the map agent, the addon (atk) structures that hold a window's position, scale and
+ * waymarks, the map, inspect and adventurer-plate agents, the addon (atk) structures that hold a window's position, scale and
  * text nodes, and the character data at each player's address.
  */
 using System.Numerics;
@@ -77,6 +77,29 @@ namespace FFXIVClientStructs.FFXIV.Client.UI.Agent
 
             return _instance;
         }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.UI.Agent
+{
+    /// <summary>The game's inspect window; the stand-in game records the request.</summary>
+    public struct AgentInspect
+    {
+        private static AgentInspect _instance;
+
+        public static unsafe AgentInspect* Instance() => (AgentInspect*)Unsafe.AsPointer(ref _instance);
+
+        public void ExamineCharacter(uint entityId) => StandIn.Game.Requests.Add($"Inspect {entityId}");
+    }
+
+    /// <summary>The game's adventurer plate window; the stand-in game records the request.</summary>
+    public struct AgentCharaCard
+    {
+        private static AgentCharaCard _instance;
+
+        public static unsafe AgentCharaCard* Instance() => (AgentCharaCard*)Unsafe.AsPointer(ref _instance);
+
+        public void OpenCharaCard(uint entityId) => StandIn.Game.Requests.Add($"AdventurerPlate {entityId}");
     }
 }
 

@@ -63,10 +63,9 @@ public class MarkerTests
         loaded.Frame();
         loaded.Click("选择目标##select_Bind1");
         var texts = Dalamud.Bindings.ImGui.ImGui.Frame.Texts;
-        var order = new[] { "黑涡团 (2)", "双蛇党 (1)", "恒辉队 (1)" }.Select(t => texts.IndexOf(t)).ToList();
+        var order = new[] { "黑涡团 (2)", "双蛇党 (1)", "恒辉队 (1)", "未知 (1)" }.Select(t => texts.IndexOf(t)).ToList();
         Assert.DoesNotContain(-1, order);
         Assert.Equal(order.Order(), order);
-        Assert.Null(Dalamud.Bindings.ImGui.ImGui.Frame.Item("15/##select"));
 
         loaded.Click("取消");
         Assert.Null(loaded.Config.MarkerConfigs[8].玩家CID);
