@@ -43,7 +43,7 @@ public class TargetInfoModifier : IDisposable
     private readonly IxtaRel _plugin;
 
     /// <summary>允许启用的地图ID</summary>
-    private static readonly HashSet<uint> EnabledTerritoryIds = [431, 554, 729, 791, 888, 1273, 1313];
+    internal static readonly HashSet<uint> EnabledTerritoryIds = [431, 554, 729, 791, 888, 1273, 1313];
 
     /// <summary>职业名称缓存</summary>
     private static readonly Dictionary<uint, (string Name, string NameFemale)> JobNameCache = [];

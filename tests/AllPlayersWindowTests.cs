@@ -12,15 +12,6 @@ namespace IxtaRel.Tests;
 
 public class AllPlayersWindowTests
 {
-    private static (Loaded Loaded, Player Foe) InPvp()
-    {
-        var loaded = new Loaded(Loaded.PvpZone);
-        loaded.AddPlayer(1, "自己", team: 1, local: true);
-        var foe = loaded.AddPlayer(3, "敌人", team: 2, position: new Vector3(5, 0, 5));
-        loaded.Frame();
-        return (loaded, foe);
-    }
-
     /// <summary>Right-clicks the player's cell, then clicks the given menu path in the next frame.</summary>
     private static void Menu(Loaded loaded, params string[] clicks)
     {
@@ -35,7 +26,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void QuickAndPersistentMarksFromTheMenu()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Menu(loaded, "player_menu/快捷标记", "快捷标记/攻击1");
         Assert.Equal(foe.GameObjectId, Game.MarkerHolder(0));
@@ -54,7 +45,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void WaymarksFollowAndStopFromTheMenu()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Menu(loaded, "player_menu/场景标记跟随", "场景标记跟随/场景标记A");
         Assert.Equal((true, foe.Position), (Game.Waymark(FieldMarkerPoint.A).Active, Game.Waymark(FieldMarkerPoint.A).Position));
@@ -69,7 +60,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void LinesAreAddedAndTakenAwayFromTheMenu()
     {
-        var (loaded, _) = InPvp();
+        var (loaded, _) = Loaded.InPvp();
         using var __ = loaded;
         var c = loaded.Config;
         Menu(loaded, "player_menu/添加连线");
@@ -88,7 +79,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void PlayersJoinAndLeaveWatchListsFromTheMenu()
     {
-        var (loaded, _) = InPvp();
+        var (loaded, _) = Loaded.InPvp();
         using var __ = loaded;
         var list = loaded.Config.WatchCollections[0];
         Menu(loaded, "player_menu/添加到关注列表", $"默认列表##{list.Id}");
@@ -104,7 +95,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void MenuCopiesTheNameAndAsksTheGame()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Menu(loaded, "复制名字");
         Assert.Equal("敌人@拉诺西亚", ImGui.Clipboard);
@@ -124,7 +115,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void NameHistoryComesFromTheUsedNamePlugin()
     {
-        var (loaded, _) = InPvp();
+        var (loaded, _) = Loaded.InPvp();
         using var __ = loaded;
         Menu(loaded, "player_menu/曾用名");
         Assert.True(loaded.Drew("未加载 UsedName 插件"));
@@ -139,7 +130,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void LeftClickTargetsWhenEnabled()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         loaded.Config.EnableLeftClickSelect = false;
         loaded.Click("所有玩家/3/##cell");
@@ -153,7 +144,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void TitleBarRefreshesFlips3DIconsAndPreviews()
     {
-        var (loaded, _) = InPvp();
+        var (loaded, _) = Loaded.InPvp();
         using var __ = loaded;
         var players = loaded.Plugin.PlayerManager;
         var version = players.PlayerListVersion;
@@ -175,7 +166,7 @@ public class AllPlayersWindowTests
     [Fact]
     public void CellsShowTheSkillBeingCastOrTheMarkerAndDimPlayersOutOfRange()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Game.AddRow(new Lumina.Excel.Sheets.Action(29000, "技能", 3000));
         loaded.Config.ShowMarkerIcon = true;

@@ -37,6 +37,16 @@ public sealed class Loaded : IDisposable
         typeof(IxtaRel).GetMethod("Initialize", Private)!.Invoke(Plugin, [Host.Interface]);
     }
 
+    /// <summary>Loaded in a PvP zone with the local player (content id 1) and one enemy (3), after one frame.</summary>
+    public static (Loaded Loaded, Player Foe) InPvp()
+    {
+        var loaded = new Loaded(PvpZone);
+        loaded.AddPlayer(1, "自己", team: 1, local: true);
+        var foe = loaded.AddPlayer(3, "敌人", team: 2, position: new Vector3(5, 0, 5));
+        loaded.Frame();
+        return (loaded, foe);
+    }
+
     public Host Host { get; }
     public IxtaRel Plugin { get; }
     public PluginConfig Config => Plugin.Config;

@@ -13,19 +13,10 @@ namespace IxtaRel.Tests;
 
 public class MarkerTests
 {
-    private static (Loaded Loaded, Player Foe) InPvp()
-    {
-        var loaded = new Loaded(Loaded.PvpZone);
-        loaded.AddPlayer(1, "自己", team: 1, local: true);
-        var foe = loaded.AddPlayer(3, "敌人", team: 2, position: new Vector3(5, 0, 5));
-        loaded.Frame();
-        return (loaded, foe);
-    }
-
     [Fact]
     public void MarkerPanelPicksEnablesClearsAndClearMode()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Assert.True(loaded.Plugin.MarkerPanel.IsOpen);
 
@@ -75,7 +66,7 @@ public class MarkerTests
     [Fact]
     public void QuickMarksWaitForThePlayerAndPersistentMarksComeBack()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         var quick = loaded.Plugin.QuickMarker;
 
@@ -102,7 +93,7 @@ public class MarkerTests
     [Fact]
     public void QuickMarksDeferToTheActiveMarkerPanel()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         loaded.Config.MarkerConfigs[0].清除模式 = true;
         loaded.Click("启用目标标记/清除目标标记");
@@ -117,7 +108,7 @@ public class MarkerTests
     [Fact]
     public void WaymarksFollowTrackedPlayersLocallyOrSent()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         var tracking = loaded.Plugin.WaymarkTracking;
         loaded.Config.WaymarkTrackIntervalSeconds = 0.5f;
@@ -141,7 +132,7 @@ public class MarkerTests
     [Fact]
     public void AWaymarkHasOneOwnerAndRotatesThroughItsPlayersSet()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         var tracking = loaded.Plugin.WaymarkTracking;
         var other = loaded.AddPlayer(4, "另一个", team: 3, position: new Vector3(-5, 0, -5));
@@ -165,7 +156,7 @@ public class MarkerTests
     [Fact]
     public void MarkerCommandsSendOnlyWhenTheStateWouldChange()
     {
-        var (loaded, foe) = InPvp();
+        var (loaded, foe) = Loaded.InPvp();
         using var _ = loaded;
         Assert.False(MarkerCommands.ClearMarksOn(foe.GameObjectId));
         Assert.True(MarkerCommands.PlaceMarkIfNeeded(foe.GameObjectId, 2));

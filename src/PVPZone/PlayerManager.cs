@@ -18,9 +18,6 @@ namespace IxtaRel.PVPZone;
 /// </summary>
 public class PlayerManager : IDisposable
 {
-    /// <summary>The PvP maps the plugin serves; the same ids TargetInfoModifier enables.</summary>
-    private static readonly HashSet<uint> PvpTerritoryIds = [431, 554, 729, 791, 888, 1273, 1313];
-
     private const uint BattleHigh1StatusId = 2131;
     private const uint BattleHigh2StatusId = 2132;
     private const uint BattleHigh3StatusId = 2133;
@@ -52,7 +49,8 @@ public class PlayerManager : IDisposable
 
     public void OnTerritoryChanged(uint territoryId)
     {
-        IsInPvpZone = PvpTerritoryIds.Contains(territoryId);
+        // The PvP maps the plugin serves are the ones TargetInfoModifier enables.
+        IsInPvpZone = TargetInfoModifier.EnabledTerritoryIds.Contains(territoryId);
         IsInitialPvpScanPending = IsInPvpZone;
         Clear();
     }
