@@ -85,9 +85,7 @@ public class AllPlayersWindow : Window
         var isNearbyMode = !(_plugin.PlayerManager.IsInPvpZone || Service.ClientState.TerritoryType == 250);
         if (_showPreview)
         {
-            var samples = GetPreviewPlayers();
-            for (var i = 0; i < samples.Count; i++)
-                DrawCell(samples[i], (i + 1) % _plugin.Config.GridColumns != 0 && i < samples.Count - 1, isNearbyMode, false);
+            DrawCells(GetPreviewPlayers(), isNearbyMode, false);
             ImGui.Spacing();
         }
 
@@ -101,9 +99,17 @@ public class AllPlayersWindow : Window
         foreach (var (alliance, players) in groups)
         {
             DrawBanner(alliance, players.Count, isNearbyMode);
-            for (var i = 0; i < players.Count; i++)
-                DrawCell(players[i], (i + 1) % _plugin.Config.GridColumns != 0 && i < players.Count - 1, isNearbyMode, true);
+            DrawCells(players, isNearbyMode, true);
         }
+    }
+
+    /// <summary>
+    /// Lays the cells out GridColumns to a row, as the target picker does.
+    /// </summary>
+    private void DrawCells(List<PlayerInfo> players, bool isNearbyMode, bool interactive)
+    {
+        for (var i = 0; i < players.Count; i++)
+            DrawCell(players[i], (i + 1) % _plugin.Config.GridColumns != 0 && i < players.Count - 1, isNearbyMode, interactive);
     }
 
     private void DrawBanner(阵营类型 alliance, int count, bool isNearbyMode)

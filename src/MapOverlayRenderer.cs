@@ -88,12 +88,13 @@ public class MapOverlayRenderer : IDisposable
         if (!config.ShowMapLines)
             return;
 
+        var from = ToMap(local.Position);
         foreach (var line in config.Lines)
         {
             if (!players.PlayersByCID.TryGetValue(line.TargetCID, out var target) || target.Object is not { } obj || !IsAlive(obj))
                 continue;
 
-            var start = ToMap(local.Position);
+            var start = from;
             var end = ToMap(obj.Position);
             if (!ClipLineToBounds(ref start, ref end, boundsMin, boundsMax))
                 continue;

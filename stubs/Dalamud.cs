@@ -206,7 +206,6 @@ namespace Dalamud.Plugin.Services
     {
         void Error(string messageTemplate, params object[] values);
         void Error(Exception? exception, string messageTemplate, params object[] values);
-        void Information(string messageTemplate, params object[] values);
     }
 
     public interface ICommandManager
@@ -343,14 +342,13 @@ namespace Dalamud.Interface.Windowing
     {
         private readonly List<Window> _windows = new();
 
-        public WindowSystem(string? imNamespace = null) => Namespace = imNamespace;
+        public WindowSystem(string? imNamespace = null)
+        {
+        }
 
-        public string? Namespace { get; }
         public IReadOnlyList<Window> Windows => _windows;
 
         public void AddWindow(Window window) => _windows.Add(window);
-
-        public void RemoveAllWindows() => _windows.Clear();
 
         public void Draw()
         {

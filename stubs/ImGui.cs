@@ -92,7 +92,6 @@ public sealed class ImDrawListPtr
     public void AddLine(Vector2 p1, Vector2 p2, uint col, float thickness = 1) => Add("Line", col, thickness, null, 0, p1, p2);
     public void AddRect(Vector2 min, Vector2 max, uint col, float rounding = 0, ImDrawFlags flags = ImDrawFlags.None, float thickness = 1) => Add("Rect", col, thickness, null, 0, min, max);
     public void AddRectFilled(Vector2 min, Vector2 max, uint col, float rounding = 0, ImDrawFlags flags = ImDrawFlags.None) => Add("RectFilled", col, 0, null, 0, min, max);
-    public void AddCircle(Vector2 center, float radius, uint col, int segments = 0, float thickness = 1) => Add("Circle", col, radius, null, 0, center);
     public void AddCircleFilled(Vector2 center, float radius, uint col, int segments = 0) => Add("CircleFilled", col, radius, null, 0, center);
     public void AddTriangleFilled(Vector2 p1, Vector2 p2, Vector2 p3, uint col) => Add("TriangleFilled", col, 0, null, 0, p1, p2, p3);
     public void AddImage(nint texture, Vector2 min, Vector2 max, Vector2 uv0, Vector2 uv1, uint col) => Add("Image", col, 0, null, texture, min, max);
@@ -255,9 +254,6 @@ public static class ImGui
         Style.Colors[(int)idx] = col;
     }
 
-    public static void PushStyleColor(ImGuiCol idx, uint col) =>
-        PushStyleColor(idx, new Vector4(col & 0xFF, (col >> 8) & 0xFF, (col >> 16) & 0xFF, col >> 24) / 255f);
-
     public static void PopStyleColor(int count = 1)
     {
         for (var i = 0; i < count; i++)
@@ -272,7 +268,6 @@ public static class ImGui
     public static ImFontPtr GetFont() => Font;
     public static float GetFontSize() => 13f;
     public static float GetTextLineHeight() => 13f;
-    public static float GetTextLineHeightWithSpacing() => 13f + Style.ItemSpacing.Y;
     public static float GetFrameHeight() => 13f + Style.FramePadding.Y * 2;
 
     public static uint GetColorU32(Vector4 col) => ColorConvertFloat4ToU32(col);
@@ -286,19 +281,14 @@ public static class ImGui
 
     public static Vector2 CalcTextSize(string text) => new(text.Sum(c => c >= 0x2E80 ? 13f : 7f), 13f);
 
-    public static bool IsKeyDown(ImGuiKey key) => HeldKeys.Contains(key);
-
     public static void SetClipboardText(string text) => Clipboard = text;
-    public static string GetClipboardText() => Clipboard;
 
     public static ImDrawListPtr GetWindowDrawList() => new(_window);
     public static ImDrawListPtr GetForegroundDrawList() => new("foreground");
-    public static ImDrawListPtr GetBackgroundDrawList() => new("background");
 
     // ---- layout ----
 
     public static Vector2 GetCursorScreenPos() => _cursor;
-    public static void SetCursorScreenPos(Vector2 pos) => _cursor = pos;
     public static float GetCursorPosX() => _cursor.X - GetWindowPos().X;
     public static void SetCursorPosX(float x) => _cursor.X = GetWindowPos().X + x;
 
@@ -318,7 +308,6 @@ public static class ImGui
     }
 
     public static void Spacing() => Dummy(new Vector2(0, Style.ItemSpacing.Y));
-    public static void Separator() => Dummy(new Vector2(GetContentRegionAvail().X, 1));
     public static void Dummy(Vector2 size) => Advance(size);
 
     private static void Advance(Vector2 size)
@@ -368,10 +357,8 @@ public static class ImGui
     public static bool IsItemClicked(ImGuiMouseButton button = ImGuiMouseButton.Left) => _lastClicked == button;
     public static bool IsItemHovered() => _lastClicked != null;
 
-    public static void Text(string text) => TextUnformatted(text);
     public static void TextWrapped(string text) => TextUnformatted(text);
     public static void TextDisabled(string text) => TextUnformatted(text);
-    public static void TextColored(Vector4 col, string text) => TextUnformatted(text);
 
     public static void TextUnformatted(string text)
     {
@@ -382,8 +369,6 @@ public static class ImGui
     public static void SetTooltip(string text) => Frame.Texts.Add(text);
 
     public static bool Button(string label, Vector2 size = default) => Item(label, "Button", ItemSize(label, size));
-
-    public static bool InvisibleButton(string id, Vector2 size) => Item(id + "##", "Button", size);
 
     public static bool Checkbox(string label, ref bool v)
     {

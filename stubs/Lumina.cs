@@ -14,8 +14,6 @@ namespace Lumina.Excel
         public bool IsValid => StandIn.Game.TryGetRow<T>(RowId, out _);
 
         public T Value => StandIn.Game.TryGetRow<T>(RowId, out var row) ? row : throw new InvalidOperationException($"no {typeof(T).Name} row {RowId}");
-
-        public T? ValueNullable => StandIn.Game.TryGetRow<T>(RowId, out var row) ? row : null;
     }
 }
 

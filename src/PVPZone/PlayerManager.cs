@@ -103,7 +103,7 @@ public class PlayerManager : IDisposable
             info.ServerName = player.HomeWorld.IsValid ? player.HomeWorld.Value.Name.ToString() : string.Empty;
             info.Position = player.Position;
             info.Object = player;
-            info.Buffs = ReadBuffs(player);
+            ReadBuffs(player, info.Buffs);
             info.战意等级 = Get战意等级(info.Buffs);
             info.CurrentMarker = GetMarker(player.GameObjectId);
             info.IsHostile = info.阵营 != local阵营;
@@ -145,9 +145,12 @@ public class PlayerManager : IDisposable
         _ => 阵营类型.未知,
     };
 
-    private static List<BuffInfo> ReadBuffs(IPlayerCharacter player)
+    /// <summary>
+    /// Refills the player's status list in place, so the per-frame scan does not allocate a list.
+    /// </summary>
+    private static void ReadBuffs(IPlayerCharacter player, List<BuffInfo> buffs)
     {
-        var buffs = new List<BuffInfo>();
+        buffs.Clear();
         foreach (var status in player.StatusList)
         {
             if (status.StatusId == 0)
@@ -163,8 +166,6 @@ public class PlayerManager : IDisposable
                 RemainingTime = status.RemainingTime,
             });
         }
-
-        return buffs;
     }
 
     private static 战意等级 Get战意等级(List<BuffInfo> buffs)
