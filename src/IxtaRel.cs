@@ -398,9 +398,8 @@ public sealed class IxtaRel : IDalamudPlugin, IDisposable
                 {
                     try
                     {
-                        // The temporary lines are put back after writing, so they are left out of
-                        // the file but stay in use in memory.
-                        SavePluginConfigInternal(restoreTempLinesAfter: true);
+                        // The temporary lines are left out of the file but stay in use in memory.
+                        SavePluginConfigInternal();
                     }
                     catch (Exception ex)
                     {
@@ -622,9 +621,8 @@ public sealed class IxtaRel : IDalamudPlugin, IDisposable
                 waitSpin++;
             }
 
-            // The temporary lines are not put back because the plugin is unloading; they are still
-            // left out of the file.
-            SavePluginConfigInternal(restoreTempLinesAfter: false);
+            // As in the background write, the temporary lines are left out of the file.
+            SavePluginConfigInternal();
         }
         catch (Exception ex)
         {
@@ -723,48 +721,37 @@ public sealed class IxtaRel : IDalamudPlugin, IDisposable
     /// <summary>
     /// 实际将当前配置写入磁盘，内部方法，包含过滤临时连线和防护错误
     /// </summary>
-    private void SavePluginConfigInternal(bool restoreTempLinesAfter)
+    private void SavePluginConfigInternal()
     {
-        // Stays null when nothing was swapped out, and the finally block then has nothing to
-        // restore.
-        List<连线数据>? preservedTempLines = null;
-        try
-        {
-            // 过滤临时连线，只在存在临时连线时替换集合
-            if (Config.Lines.Count > 0)
-            {
-                List<连线数据> persistentLines = new List<连线数据>(Config.Lines.Count);
-                foreach (var line in Config.Lines)
-                {
-                    if (!line.IsTemporary)
-                    {
-                        persistentLines.Add(line);
-                    }
-                }
+        // The config that is written: Config itself, or a copy of it without the temporary lines.
+        // Config.Lines is never swapped out, so lines that the main thread adds, removes or drops
+        // on a zone change during a background write are kept, and the temporary lines stay in
+        // use in memory.
+        var savedConfig = Config;
 
-                // Example: with 5 lines, 2 of them temporary, persistentLines holds 3; the counts
-                // differ, so the 3 are written and the 5-line list is kept to be restored. With no
-                // temporary lines the counts match and Config.Lines is never replaced.
-                if (persistentLines.Count != Config.Lines.Count)
+        // 过滤临时连线，只在存在临时连线时替换集合
+        if (Config.Lines.Count > 0)
+        {
+            List<连线数据> persistentLines = new List<连线数据>(Config.Lines.Count);
+            foreach (var line in Config.Lines)
+            {
+                if (!line.IsTemporary)
                 {
-                    preservedTempLines = Config.Lines; // keep reference
-                    Config.Lines = persistentLines;
+                    persistentLines.Add(line);
                 }
             }
 
-            // If this call throws, the finally block still restores the temporary lines before the
-            // exception reaches the background task's catch.
-            Service.PluginInterface.SavePluginConfig(Config);
-        }
-        finally
-        {
-            if (restoreTempLinesAfter && preservedTempLines != null)
+            // Example: with 5 lines, 2 of them temporary, persistentLines holds 3; the counts
+            // differ, so a copy holding the 3 is written and Config keeps its 5. With no
+            // temporary lines the counts match and Config itself is written.
+            if (persistentLines.Count != Config.Lines.Count)
             {
-                // Restores the same list object that was swapped out, so the temporary lines stay
-                // in memory after the write.
-                Config.Lines = preservedTempLines;
+                savedConfig = Config.WithLines(persistentLines);
             }
         }
+
+        // If this call throws, the exception reaches the background task's catch.
+        Service.PluginInterface.SavePluginConfig(savedConfig);
     }
 }
 

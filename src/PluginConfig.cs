@@ -413,6 +413,17 @@ namespace IxtaRel
             MigrateLegacyWatchList();
         }
 
+        /// <summary>
+        /// A shallow copy that holds the given lines, so a save can leave lines out of the file
+        /// without replacing Lines on the config that the plugin keeps using.
+        /// </summary>
+        internal PluginConfig WithLines(List<连线数据> lines)
+        {
+            var copy = (PluginConfig)MemberwiseClone();
+            copy.Lines = lines;
+            return copy;
+        }
+
         private void MigrateLegacyWatchList()
         {
             // Runs only when there are no collections. Any config that arrives here with an empty

@@ -80,11 +80,24 @@ public class PluginTests
         Assert.Equal("甲", Assert.Single(loaded.Saved()!.Lines).TargetName);
         Assert.Equal(2, loaded.Config.Lines.Count);
 
+        // A zone change and a new line while a background write is held up both stay after it.
+        loaded.Plugin.SaveConfig();
+        Thread.Sleep(2100);
+        lock (loaded.Host.Interface)
+        {
+            loaded.Frame();
+            Thread.Sleep(200);
+            loaded.Host.ChangeTerritory(Loaded.Town);
+            loaded.Config.Lines.Add(new 连线数据 { TargetCID = 3, TargetName = "丙" });
+        }
+        loaded.WaitForSave();
+        Assert.Equal(["甲", "丙"], loaded.Config.Lines.Select(l => l.TargetName));
+
         loaded.Config.GridColumns = 5;
         loaded.Plugin.SaveConfig();
         loaded.Unload();
         Assert.Equal(5, loaded.Saved()!.GridColumns);
-        Assert.Single(loaded.Saved()!.Lines);
+        Assert.Equal(2, loaded.Saved()!.Lines.Count);
     }
 
     [Fact]
