@@ -6,7 +6,6 @@
  * PlayerInfo callers. It skips dead or unloaded players and throttles repeat actions with 500 ms
  * timestamps from Environment.TickCount64, kept per object and per marker type.
  */
-using Dalamud.Bindings.ImGui;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using FFXIVClientStructs.FFXIV.Client.Game.UI;
@@ -14,7 +13,6 @@ using OmenTools;
 using OmenTools.Info.Game.Enums;
 using OmenTools.OmenService;
 using OmenTools.OmenService.Abstractions;
-using System.Numerics;
 
 namespace IxtaRel;
 
@@ -59,8 +57,7 @@ public static class MarkerCommands
         // resending the slot the object already holds.
         try
         {
-            ExecuteCommandComplexFlag flag = (ExecuteCommandComplexFlag)301;
-            OmenServiceBase<ExecuteCommandManager>.Instance().ExecuteCommandComplex(flag, (long)objectId, (uint)slot, 0u, 0u, 0u);
+            OmenServiceBase<ExecuteCommandManager>.Instance().ExecuteCommandComplex((ExecuteCommandComplexFlag)301, (long)objectId, slot, 0u, 0u, 0u);
         }
         catch
         {
@@ -76,7 +73,7 @@ public static class MarkerCommands
         try
         {
             MarkingController* instance = MarkingController.Instance();
-            if ((nint)instance == 0)
+            if (instance == null)
             {
                 return null;
             }
@@ -96,10 +93,9 @@ public static class MarkerCommands
 
     public static bool PlaceMarkIfNeeded(ulong objectId, uint slot)
     {
-        uint? num = GetOccupiedSlot(objectId);
         // Example: an object already in slot 2 with slot 2 requested returns false and nothing is
         // sent; an object in slot 5 or unmarked gets the command for slot 2 and true is returned.
-        if ((num.HasValue && num.GetValueOrDefault() == slot))
+        if (GetOccupiedSlot(objectId) == slot)
         {
             return false;
         }
@@ -111,12 +107,10 @@ public static class MarkerCommands
     {
         // Clearing sends the object's current slot back through SendSetMarker; an object with no
         // marker returns false and nothing is sent.
-        uint? num = GetOccupiedSlot(objectId);
-        if (!num.HasValue)
+        if (GetOccupiedSlot(objectId) is not { } slot)
         {
             return false;
         }
-        uint slot = num.GetValueOrDefault();
         SendSetMarker(objectId, slot);
         return true;
     }
@@ -130,7 +124,7 @@ public static class MarkerCommands
         try
         {
             MarkingController* instance = MarkingController.Instance();
-            if ((nint)instance == 0 || slot >= 17)
+            if (instance == null || slot >= 17)
             {
                 return 0uL;
             }
@@ -238,6 +232,6 @@ public class MarkerService
         // True when the key was acted on less than 500 ms ago; a key never recorded is not cooling
         // down. Example: last time 10000 and now 10300 gives 300 < 500, so the call is skipped; at
         // 10500 it proceeds.
-        return lastTimes.TryGetValue(key, out var value) && Environment.TickCount64 - value < 500;
+        return lastTimes.TryGetValue(key, out var value) && Environment.TickCount64 - value < CooldownMs;
     }
 }

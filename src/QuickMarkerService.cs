@@ -6,11 +6,9 @@
  * now resolve and re-sends persistent jobs at most once per 500 ms each. Both paths defer to the
  * plugin's MarkerPanel while it is active, skipping players it manages and marker types it blocks.
  */
-using Dalamud.Bindings.ImGui;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using OmenTools;
-using System.Numerics;
 
 namespace IxtaRel;
 
@@ -96,10 +94,8 @@ public sealed class QuickMarkerService
     {
         if (_pending.TryGetValue(cid, out var value))
         {
-            MarkerType? mark = value.Mark;
-            MarkerType markerType = type;
             // A mark must be set, so a clear-only job never matches any type.
-            return (mark.GetValueOrDefault() == markerType) && mark.HasValue;
+            return value.Mark == type;
         }
         return false;
     }
@@ -118,9 +114,7 @@ public sealed class QuickMarkerService
     {
         if (_persistent.TryGetValue(cid, out var value))
         {
-            MarkerType? mark = value.Mark;
-            MarkerType markerType = type;
-            return (mark.GetValueOrDefault() == markerType) && mark.HasValue;
+            return value.Mark == type;
         }
         return false;
     }
@@ -173,9 +167,7 @@ public sealed class QuickMarkerService
         // different mark replaces it and drops a pending clear.
         if (_pending.TryGetValue(cid, out var value))
         {
-            MarkerType? mark = value.Mark;
-            MarkerType markerType = type;
-            if ((mark.GetValueOrDefault() == markerType) && mark.HasValue)
+            if (value.Mark == type)
             {
                 _pending.Remove(cid);
             }
@@ -236,19 +228,16 @@ public sealed class QuickMarkerService
             return;
         }
         _fireScratch.Clear();
-        foreach (KeyValuePair<ulong, QuickJob> item in _pending)
+        foreach (var (cid, value) in _pending)
         {
-            if (!TryGetObjectId(item.Key, out var objectId))
+            if (!TryGetObjectId(cid, out var objectId))
             {
                 continue;
             }
 
-            QuickJob value = item.Value;
-            ulong key = item.Key;
             // Clears are checked with no marker type, so only the target-managed rule can suppress
             // them; marks are also checked against blocked types.
-            MarkerType? mark = ((!value.Clear) ? value.Mark : ((MarkerType?)null));
-            if (IsSuppressed(key, mark))
+            if (IsSuppressed(cid, value.Clear ? null : value.Mark))
             {
                 // Unresolved or suppressed jobs stay in _pending and are retried on the next
                 // Update.
@@ -258,22 +247,17 @@ public sealed class QuickMarkerService
             {
                 MarkerCommands.ClearMarksOn(objectId);
             }
-            else
+            else if (value.Mark is { } type)
             {
-                MarkerType? mark2 = value.Mark;
-                if (mark2.HasValue)
-                {
-                    MarkerType type = mark2.GetValueOrDefault();
-                    MarkerCommands.PlaceMarkIfNeeded(objectId, MarkerCommands.GetSlot(type));
-                }
+                MarkerCommands.PlaceMarkIfNeeded(objectId, MarkerCommands.GetSlot(type));
             }
             // A job is removed after a single attempt, even when the command changed nothing,
             // because the send result is never observed.
-            _fireScratch.Add(item.Key);
+            _fireScratch.Add(cid);
         }
-        foreach (ulong item2 in _fireScratch)
+        foreach (var cid in _fireScratch)
         {
-            _pending.Remove(item2);
+            _pending.Remove(cid);
         }
         _fireScratch.Clear();
     }
@@ -285,9 +269,8 @@ public sealed class QuickMarkerService
             return;
         }
         long tickCount = Environment.TickCount64;
-        foreach (KeyValuePair<ulong, PersistentJob> item in _persistent)
+        foreach (var (cid, value) in _persistent)
         {
-            PersistentJob value = item.Value;
             if (!value.Clear && !value.Mark.HasValue)
             {
                 continue;
@@ -296,13 +279,11 @@ public sealed class QuickMarkerService
             // already matches never advances LastSentTick, so later drift is corrected on the next
             // Update. Example: sent at 1000 and checked at 1300 means wait; at 1500, 1500 - 1000 =
             // 500 ≥ 500, so it is eligible.
-            if (tickCount - value.LastSentTick >= 500)
+            if (tickCount - value.LastSentTick >= PersistentCooldownMs)
             {
-                if (TryGetObjectId(item.Key, out var objectId))
+                if (TryGetObjectId(cid, out var objectId))
                 {
-                    ulong key = item.Key;
-                    MarkerType? mark = ((!value.Clear) ? value.Mark : ((MarkerType?)null));
-                    if (IsSuppressed(key, mark))
+                    if (IsSuppressed(cid, value.Clear ? null : value.Mark))
                     {
                         continue;
                     }
@@ -310,18 +291,16 @@ public sealed class QuickMarkerService
                     // For a clear, a command goes out only while the object still holds a slot.
                     if (value.Clear)
                     {
-                        if (occupiedSlot.HasValue)
+                        if (occupiedSlot is { } slot)
                         {
-                            uint slot = occupiedSlot.GetValueOrDefault();
                             MarkerCommands.SendSetMarker(objectId, slot);
                             value.LastSentTick = tickCount;
                         }
                         continue;
                     }
-                    uint? num = occupiedSlot;
                     // Sends when the object is unmarked or sits in a different slot; an object
                     // already in the wanted slot is left alone.
-                    if (!(num.GetValueOrDefault() == MarkerCommands.GetSlot(value.Mark.Value)) || !num.HasValue)
+                    if (occupiedSlot != MarkerCommands.GetSlot(value.Mark.Value))
                     {
                         MarkerCommands.SendSetMarker(objectId, MarkerCommands.GetSlot(value.Mark.Value));
                         value.LastSentTick = tickCount;
@@ -355,13 +334,9 @@ public sealed class QuickMarkerService
         {
             return true;
         }
-        if (mark.HasValue)
+        if (mark is { } type && markerPanel.IsMarkerTypeBlocked(type))
         {
-            MarkerType type = mark.GetValueOrDefault();
-            if (markerPanel.IsMarkerTypeBlocked(type))
-            {
-                return true;
-            }
+            return true;
         }
         return false;
     }
