@@ -63,17 +63,17 @@ public sealed class WaymarkTrackingService
 
     public bool IsMarkerTracked(ulong cid, FieldMarkerPoint marker)
     {
-        return _trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? value) && value.Contains(marker);
+        return _trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? markers) && markers.Contains(marker);
     }
 
     public void Toggle(ulong cid, FieldMarkerPoint marker)
     {
         // A waymark the player already tracks is released and removed from the ground.
-        if (_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? value) && value.Remove(marker))
+        if (_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? markers) && markers.Remove(marker))
         {
             _markerOwners.Remove(marker);
             SafeRemove(marker);
-            if (value.Count == 0)
+            if (markers.Count == 0)
             {
                 _trackedMarkers.Remove(cid);
                 _lastPlaceTicks.Remove(cid);
@@ -84,27 +84,27 @@ public sealed class WaymarkTrackingService
         // A waymark owned by another player is taken over. It leaves the old set without being
         // removed from the ground, because it is placed at the new player below when that position
         // is known. The old owner's bookkeeping is dropped if its set empties.
-        if (_markerOwners.TryGetValue(marker, out var value2) && value2 != cid && _trackedMarkers.TryGetValue(value2, out SortedSet<FieldMarkerPoint>? value3))
+        if (_markerOwners.TryGetValue(marker, out var owner) && owner != cid && _trackedMarkers.TryGetValue(owner, out SortedSet<FieldMarkerPoint>? ownerMarkers))
         {
-            value3.Remove(marker);
-            if (value3.Count == 0)
+            ownerMarkers.Remove(marker);
+            if (ownerMarkers.Count == 0)
             {
-                _trackedMarkers.Remove(value2);
-                _lastPlaceTicks.Remove(value2);
-                _rotCursors.Remove(value2);
+                _trackedMarkers.Remove(owner);
+                _lastPlaceTicks.Remove(owner);
+                _rotCursors.Remove(owner);
             }
         }
-        if (!_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? value4))
+        if (!_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? playerMarkers))
         {
-            value4 = new SortedSet<FieldMarkerPoint>();
-            _trackedMarkers[cid] = value4;
+            playerMarkers = new SortedSet<FieldMarkerPoint>();
+            _trackedMarkers[cid] = playerMarkers;
         }
-        value4.Add(marker);
+        playerMarkers.Add(marker);
         _markerOwners[marker] = cid;
-        Vector3? vector = TryGetPosition(cid);
-        if (vector.HasValue)
+        Vector3? position = TryGetPosition(cid);
+        if (position.HasValue)
         {
-            PlaceMarker(marker, vector.Value);
+            PlaceMarker(marker, position.Value);
             _lastPlaceTicks[cid] = Environment.TickCount64;
             _rotCursors[cid] = marker;
         }
@@ -119,14 +119,14 @@ public sealed class WaymarkTrackingService
 
     public void Stop(ulong cid)
     {
-        if (!_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? value))
+        if (!_trackedMarkers.TryGetValue(cid, out SortedSet<FieldMarkerPoint>? markers))
         {
             return;
         }
-        foreach (FieldMarkerPoint item in value)
+        foreach (FieldMarkerPoint marker in markers)
         {
-            _markerOwners.Remove(item);
-            SafeRemove(item);
+            _markerOwners.Remove(marker);
+            SafeRemove(marker);
         }
         _trackedMarkers.Remove(cid);
         _lastPlaceTicks.Remove(cid);
@@ -147,11 +147,11 @@ public sealed class WaymarkTrackingService
 
     public void Dispose()
     {
-        foreach (SortedSet<FieldMarkerPoint> value in _trackedMarkers.Values)
+        foreach (SortedSet<FieldMarkerPoint> markers in _trackedMarkers.Values)
         {
-            foreach (FieldMarkerPoint item in value)
+            foreach (FieldMarkerPoint marker in markers)
             {
-                SafeRemove(item);
+                SafeRemove(marker);
             }
         }
         Reset();
@@ -166,41 +166,40 @@ public sealed class WaymarkTrackingService
         long tickCount = Environment.TickCount64;
         // The configured interval is clamped to 0.5 to 10 seconds, so 2.5 becomes 2500 ms and 30
         // becomes 10000 ms.
-        float num = System.Math.Clamp(_plugin.Config.WaymarkTrackIntervalSeconds, 0.5f, 10f);
-        long num2 = (long)(num * 1000f);
-        foreach (KeyValuePair<ulong, SortedSet<FieldMarkerPoint>> trackedMarker in _trackedMarkers)
+        float intervalSeconds = Math.Clamp(_plugin.Config.WaymarkTrackIntervalSeconds, 0.5f, 10f);
+        long intervalMs = (long)(intervalSeconds * 1000f);
+        foreach (var (cid, markers) in _trackedMarkers)
         {
             // Players without a tick entry are skipped, but Toggle gives every tracked player one,
             // so in practice this is the interval check.
-            if (!_lastPlaceTicks.TryGetValue(trackedMarker.Key, out var value) || tickCount - value < num2)
+            if (!_lastPlaceTicks.TryGetValue(cid, out var lastPlaceTick) || tickCount - lastPlaceTick < intervalMs)
             {
                 continue;
             }
-            Vector3? vector = TryGetPosition(trackedMarker.Key);
-            if (vector.HasValue)
+            Vector3? position = TryGetPosition(cid);
+            if (position.HasValue)
             {
-                SortedSet<FieldMarkerPoint> value2 = trackedMarker.Value;
                 // Rotation takes the next waymark after the cursor in set order and wraps to the
                 // smallest. With waymarks p < q < r and cursor q, the next is r; with cursor r
                 // nothing is larger, so p is used. A cursor no longer in the set also restarts at
                 // the smallest.
-                FieldMarkerPoint min = value2.Min;
-                if (_rotCursors.TryGetValue(trackedMarker.Key, out FieldMarkerPoint value3) && value2.Contains(value3))
+                FieldMarkerPoint next = markers.Min;
+                if (_rotCursors.TryGetValue(cid, out FieldMarkerPoint cursor) && markers.Contains(cursor))
                 {
-                    foreach (FieldMarkerPoint item in value2)
+                    foreach (FieldMarkerPoint marker in markers)
                     {
-                        if (item > value3)
+                        if (marker > cursor)
                         {
-                            min = item;
+                            next = marker;
                             break;
                         }
                     }
                 }
-                PlaceMarker(min, vector.Value);
-                _rotCursors[trackedMarker.Key] = min;
+                PlaceMarker(next, position.Value);
+                _rotCursors[cid] = next;
                 // The tick advances only when a position was found, so an unresolved player is
                 // retried on every Update.
-                _lastPlaceTicks[trackedMarker.Key] = tickCount;
+                _lastPlaceTicks[cid] = tickCount;
             }
         }
     }
@@ -210,11 +209,11 @@ public sealed class WaymarkTrackingService
     /// </summary>
     private Vector3? TryGetPosition(ulong cid)
     {
-        if (!_plugin.PlayerManager.PlayersByCID.TryGetValue(cid, out var value) || value.Object == null)
+        if (!_plugin.PlayerManager.PlayersByCID.TryGetValue(cid, out var player) || player.Object == null)
         {
             return null;
         }
-        return value.Object.Position;
+        return player.Object.Position;
     }
 
     private void PlaceMarker(FieldMarkerPoint marker, Vector3 pos)
