@@ -115,7 +115,7 @@ public class AllPlayersWindow : Window
     private void DrawBanner(阵营类型 alliance, int count, bool isNearbyMode)
     {
         var columns = _plugin.Config.GridColumns;
-        var size = new Vector2(columns * Picker.GetScaledCellWidth() + (columns - 1) * ImGui.GetStyle().ItemSpacing.X, Picker.GetBannerHeight());
+        var size = new Vector2(columns * Picker.GetCellWidth() + (columns - 1) * ImGui.GetStyle().ItemSpacing.X, Picker.GetBannerHeight());
         var pos = ImGui.GetCursorScreenPos();
         var color = isNearbyMode ? ImGui.GetStyle().Colors[(int)ImGuiCol.Header] : Picker.GetAllianceBaseColor(alliance) with { W = 0.4f };
         var drawList = ImGui.GetWindowDrawList();
@@ -130,7 +130,7 @@ public class AllPlayersWindow : Window
     private void DrawCell(PlayerInfo player, bool placeOnSameLineAfter, bool isNearbyMode, bool interactive)
     {
         var config = _plugin.Config;
-        var cellSize = new Vector2(Picker.GetScaledCellWidth(), Picker.GetScaledCellHeight());
+        var cellSize = new Vector2(Picker.GetCellWidth(), Picker.GetCellHeight());
         var baseColor = isNearbyMode ? ImGui.GetStyle().Colors[(int)ImGuiCol.Button] : Picker.GetAllianceBaseColor(player.阵营) with { W = 0.4f };
         var line = config.Lines.FirstOrDefault(l => l.TargetCID == player.CID);
         var drawList = ImGui.GetWindowDrawList();

@@ -21,7 +21,7 @@ namespace IxtaRel
         /// the config list in exactly this order, and the third item is the label shown on each
         /// row.
         /// </summary>
-        private static readonly List<(MarkerType Type, string Name, string Icon)> AllMarkers = new()
+        private static readonly List<(MarkerType Type, string Name, string DisplayName)> AllMarkers = new()
         {
             (MarkerType.Attack1, "Attack1", "攻击1"),
             (MarkerType.Attack2, "Attack2", "攻击2"),
@@ -136,18 +136,16 @@ namespace IxtaRel
             var seenCids = new Dictionary<ulong, 标记配置>();
             foreach (var cfg in list)
             {
-                var cid = cfg.玩家CID;
-                if (cid is null)
+                if (cfg.玩家CID is not { } cid)
                     continue;
 
-                var cidValue = cid.Value;
-                if (seenCids.TryGetValue(cidValue, out var existing))
+                if (seenCids.TryGetValue(cid, out var existing))
                 {
                     DropSelection(existing);
                     dirty = true;
                 }
 
-                seenCids[cidValue] = cfg;
+                seenCids[cid] = cfg;
             }
 
             if (dirty)

@@ -187,7 +187,7 @@ public class TargetInfoModifier : IDisposable
         if (!TryExtractBracketedText(displayedText, out var jobText))
             return;
 
-        if (!IsJobNameOrAbbreviation(classJobId, jobText))
+        if (!IsClassJobName(classJobId, jobText))
             return;
 
         // Appends a space and the name, e.g. "Name [Job]" becomes "Name [Job] Player".
@@ -223,22 +223,22 @@ public class TargetInfoModifier : IDisposable
     {
         result = string.Empty;
 
-        var firstBracket = text.IndexOf('[');
-        // Both indexes are first occurrences. For "Name [Job]", firstBracket is 5 and lastBracket
+        var openBracket = text.IndexOf('[');
+        // Both indexes are first occurrences. For "Name [Job]", openBracket is 5 and closeBracket
         // is 9, so the substring starts at 6 with length 3 and gives "Job". A ']' before the '['
         // returns false.
-        var lastBracket = text.IndexOf(']');
-        if (firstBracket < 0 || lastBracket < 0 || lastBracket <= firstBracket)
+        var closeBracket = text.IndexOf(']');
+        if (openBracket < 0 || closeBracket < 0 || closeBracket <= openBracket)
             return false;
 
-        result = text.Substring(firstBracket + 1, lastBracket - firstBracket - 1);
+        result = text.Substring(openBracket + 1, closeBracket - openBracket - 1);
         return true;
     }
 
     /// <summary>
     /// 比较提取的玩家职业名称
     /// </summary>
-    private static bool IsJobNameOrAbbreviation(uint classJobId, string bracketedText)
+    private static bool IsClassJobName(uint classJobId, string bracketedText)
     {
         try
         {

@@ -98,7 +98,7 @@ public class TargetSelectWindow : Window
 
         // When a reset happens, _lastCellWidth is left unchanged, so the next frame recomputes the
         // width only if the configured width differs from it or the list changed.
-        var currentCellWidth = GetScaledCellWidth();
+        var currentCellWidth = GetCellWidth();
         if (_needsSizeReset)
         {
             _needsSizeReset = false;
@@ -187,9 +187,9 @@ public class TargetSelectWindow : Window
     /// Cell sizes come straight from config; the banner is 0.6 of the cell height, so a 50-high
     /// cell gives a 30-high banner.
     /// </summary>
-    internal float GetScaledCellWidth() => _plugin.Config.GridCellWidth;
-    internal float GetScaledCellHeight() => _plugin.Config.GridCellHeight;
-    internal float GetBannerHeight() => GetScaledCellHeight() * 0.6f;
+    internal float GetCellWidth() => _plugin.Config.GridCellWidth;
+    internal float GetCellHeight() => _plugin.Config.GridCellHeight;
+    internal float GetBannerHeight() => GetCellHeight() * 0.6f;
 
     /// <summary>
     /// Returns factions in the fixed order 黑涡团, 双蛇党, 恒辉队, then 未知 (the players near you outside
@@ -241,7 +241,7 @@ public class TargetSelectWindow : Window
         ImGui.PushStyleColor(ImGuiCol.Text, new Vector4(0, 0, 0, 0));
 
         var columns = _plugin.Config.GridColumns;
-        var totalWidth = columns * GetScaledCellWidth() + (columns - 1) * ImGui.GetStyle().ItemSpacing.X;
+        var totalWidth = columns * GetCellWidth() + (columns - 1) * ImGui.GetStyle().ItemSpacing.X;
         var headerSize = new Vector2(totalWidth, GetBannerHeight());
         var drawList = ImGui.GetWindowDrawList();
         var cursorScreenPos = ImGui.GetCursorScreenPos();
@@ -269,7 +269,7 @@ public class TargetSelectWindow : Window
             cursorScreenPos.Y + (headerSize.Y - textSize.Y) * 0.5f
         );
 
-        DrawOutlinedText(textPos, new Vector4(1, 1, 1, 1), $"{name} ({players.Count})");
+        DrawOutlinedText(textPos, new Vector4(1, 1, 1, 1), headerText);
 
         // Pops the four colours pushed above; the count must match the pushes.
         ImGui.PopStyleColor(4);
@@ -290,18 +290,18 @@ public class TargetSelectWindow : Window
                               ? "当前没有可选择的目标。"
                               : "当前不在PVP地图，没有可选择的目标。");
         // The dummy enforces the same minimum width that PreDraw assumed for the empty case.
-        ImGui.Dummy(new Vector2(MathF.Max(220f, GetScaledCellWidth() * 2f), 12f));
+        ImGui.Dummy(new Vector2(MathF.Max(220f, GetCellWidth() * 2f), 12f));
     }
 
     private void DrawLoadingState()
     {
         ImGui.TextWrapped("加载中...");
-        ImGui.Dummy(new Vector2(MathF.Max(220f, GetScaledCellWidth() * 2f), 12f));
+        ImGui.Dummy(new Vector2(MathF.Max(220f, GetCellWidth() * 2f), 12f));
     }
 
     private void DrawPlayerCell(PlayerInfo player, bool placeOnSameLineAfter, bool isNearbyMode)
     {
-        var cellSize = new Vector2(GetScaledCellWidth(), GetScaledCellHeight());
+        var cellSize = new Vector2(GetCellWidth(), GetCellHeight());
 
         // The first watch collection containing this CID decides the border colour.
         var (hasCollection, borderColorHex) = GetPlayerCollectionInfo(player.CID);
@@ -309,13 +309,11 @@ public class TargetSelectWindow : Window
         Vector4 baseColor;
         if (isNearbyMode)
         {
-            var style = ImGui.GetStyle();
-            baseColor = style.Colors[(int)ImGuiCol.Button];
+            baseColor = ImGui.GetStyle().Colors[(int)ImGuiCol.Button];
         }
         else
         {
-            var allianceBaseColor = GetAllianceBaseColor(player.阵营);
-            baseColor = allianceBaseColor with {W = 0.4f};
+            baseColor = GetAllianceBaseColor(player.阵营) with {W = 0.4f};
         }
 
         var drawList = ImGui.GetWindowDrawList();
@@ -442,7 +440,7 @@ public class TargetSelectWindow : Window
 
         var fontScale = _plugin.Config.FontScale;
         var font = ImGui.GetFont();
-        var fontSize = ImGui.GetFontSize() * _plugin.Config.FontScale;
+        var fontSize = ImGui.GetFontSize() * fontScale;
 
         drawList.AddText(font, fontSize, position + new Vector2(-fontScale, 0), outlineColor, text);
         drawList.AddText(font, fontSize, position + new Vector2(fontScale, 0), outlineColor, text);
@@ -518,7 +516,7 @@ public class TargetSelectWindow : Window
             {
                 // The icon id is 62100 plus the job id, so job 1 asks for icon 62101.
                 var iconId = 62100 + player.ClassJobId;
-                var jobIconTex = Service.TextureProvider.GetFromGameIcon((uint) iconId);
+                var jobIconTex = Service.TextureProvider.GetFromGameIcon(iconId);
                 if (jobIconTex != null && jobIconTex.GetWrapOrEmpty().Handle != IntPtr.Zero)
                 {
                     var iconPos = new Vector2(
